@@ -17,6 +17,8 @@ namespace WelroFen
         {
             InitializeComponent();
 
+            m_RefreshTimer.Interval = TimeSpan.FromSeconds(30);
+            m_RefreshTimer.Tick += RefreshTimer_Tick;
             this.Loaded += VLogTab_Loaded;
         }
 
@@ -54,10 +56,8 @@ namespace WelroFen
         {
             LoadLog();
 
-            // Loaded can fire more than once when the control is re-shown, and each time adds
-            // another Tick handler to the same timer.
-            m_RefreshTimer.Interval = TimeSpan.FromSeconds(30);
-            m_RefreshTimer.Tick += RefreshTimer_Tick;
+            // Loaded fires again each time the tab is shown again; the Tick handler is added once,
+            // in the constructor, so this only reloads the log and keeps the timer running.
             m_RefreshTimer.Start();
         }
 

@@ -11,7 +11,7 @@ namespace WelroFen
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// This window holds only the log tab; all loading logic lives in LogTab.
+        /// This window holds the log and settings tabs; their logic lives in LogTab and SettingsTab.
         /// </summary>
         public MainWindow()
         {

@@ -142,9 +142,9 @@ namespace WelroFen
         }
 
         /// <summary>
-        /// Checks the controls in screen order and stops at the first error with a message. Only
-        /// the sections whose checkbox is ticked are checked, and the storage folder is created as
-        /// a side effect.
+        /// Checks the controls in screen order and stops at the first error with a message. The
+        /// storage folder and the retention days are always checked, the receive and send sections
+        /// only when their checkbox is ticked, and the storage folder is created as a side effect.
         /// </summary>
         private bool Validate()
         {
@@ -165,6 +165,13 @@ namespace WelroFen
                 if (!Directory.Exists(StoragePath.Text))
                 {
                     CMessageBox.Show("The storage folder can not be created.", "Error");
+                    return false;
+                }
+
+                uint days = 0;
+                if (!uint.TryParse(KeepFailedDays.Text.Trim(), out days))
+                {
+                    CMessageBox.Show("The days for keeping failed data must be a number.", "Error");
                     return false;
                 }
 
@@ -228,15 +235,6 @@ namespace WelroFen
                     if (!IsCorrectAET(SendCallingAETitle.Text.Trim()))
                     {
                         CMessageBox.Show("The AE-Title of the DICOM sender has an incorrect format.", "Error");
-                        return false;
-                    }
-
-                    // The retention days are only checked when sending is on, yet Save always
-                    // tries to store them.
-                    uint days = 0;
-                    if (!uint.TryParse(KeepFailedDays.Text.Trim(), out days))
-                    {
-                        CMessageBox.Show("The days for keeping failed data must be a number.", "Error");
                         return false;
                     }
                 }
@@ -318,8 +316,7 @@ namespace WelroFen
                 Settings.Instance.StorageDirectory = StoragePath.Text.Trim();
                 uint days = 0;
 
-                // A failed parse keeps the old value, which can only happen here when sending is
-                // off, since Validate checks the days only for send.
+                // Validate has checked the days, so the parse succeeds here.
                 if(uint.TryParse(KeepFailedDays.Text.Trim(), out days))
                 {
                     Settings.Instance.KeepFailedDays = days;
