@@ -90,22 +90,19 @@ namespace WelroFen
                     return;
                 }
 
-                if (await SendFilesAsync(aFiles))
+                bool bSent = await SendFilesAsync(aFiles);
+                string sFileName = sStudyDir;
+                if (!bSent)
                 {
-                    Directory.Delete(sStudyDir, true);
-                    DbLog.Log(sPatientName, dtPatientDob, sStudyUid, dtStudyDate, sModalities, sStudyDescription, aFiles.Length, sStudyDir, sSyvoviaIds, "Send", "OK");
-                }
-                else
-                {
-                    string sFailedDir = Path.Combine(cfg.StorageDirectory, "Failed", sStudyUid);
-                    Directory.CreateDirectory(sFailedDir);
+                    sFileName = Path.Combine(cfg.StorageDirectory, "Failed", sStudyUid);
+                    Directory.CreateDirectory(sFileName);
                     foreach (string sFile in aFiles)
                     {
-                        File.Move(sFile, Path.Combine(sFailedDir, Path.GetFileName(sFile)), true);
+                        File.Move(sFile, Path.Combine(sFileName, Path.GetFileName(sFile)), true);
                     }
-                    Directory.Delete(sStudyDir, true);
-                    DbLog.Log(sPatientName, dtPatientDob, sStudyUid, dtStudyDate, sModalities, sStudyDescription, aFiles.Length, sFailedDir, sSyvoviaIds, "Send", "Failed");
                 }
+                Directory.Delete(sStudyDir, true);
+                DbLog.Log(sPatientName, dtPatientDob, sStudyUid, dtStudyDate, sModalities, sStudyDescription, aFiles.Length, sFileName, sSyvoviaIds, "Send", bSent ? "OK" : "Failed");
             }
             catch (Exception)
             {
