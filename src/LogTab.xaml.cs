@@ -36,11 +36,13 @@ namespace WelroFen
                         // descending order.
                         var sSql = string.Format("select * from log order by timestamp desc");
 
-                        var command = new System.Data.SQLite.SQLiteCommand(sSql, conn);
+                        using var command = new System.Data.SQLite.SQLiteCommand(sSql, conn);
                         System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader();
 
-                        // The reader is passed by reference to FillLog, which reads from it.
+                        // The reader is passed by reference to FillLog, which reads from it; it is
+                        // closed afterwards and the command disposed, releasing the statement.
                         FillLog(ref reader);
+                        reader.Close();
                     } // using...
                 } // lock...
             }
@@ -89,8 +91,10 @@ namespace WelroFen
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception exc)
                 {
+                    // A failed read ends the list early; the box tells that it is incomplete.
+                    CMessageBox.Show(exc.Message, "Error", MessageBoxButton.OK);
                 }
             }
 

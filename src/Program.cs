@@ -86,7 +86,8 @@ namespace WelroFen
                      * Description of these commands is as follows:
                      *   create – create a service.
                      *   auto – can assign a value defined as a startup type.
-                     *   "binpath" – specify the path of the service’s binary file.
+                     *   "binpath" – specify the path of the service’s binary file, quoted so that a
+                     *   path with spaces is not read as a shorter path.
                      */
 
                     {
@@ -99,7 +100,7 @@ namespace WelroFen
                             CreateNoWindow = true,
                             RedirectStandardOutput = true,
                             FileName = "sc.exe",
-                            Arguments = string.Format("create \"{0}\" start= auto binpath= \"{1} -s\"", serviceName, Environment.ProcessPath)
+                            Arguments = string.Format("create \"{0}\" start= auto binpath= \"\\\"{1}\\\" -s\"", serviceName, Environment.ProcessPath)
                         };
 
                         process.Start();

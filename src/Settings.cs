@@ -37,15 +37,15 @@ namespace WelroFen
                 // just those of this base.
                 File.WriteAllText(fileName, JsonSerializer.Serialize(this, GetType(), jsonOptions));
                 #pragma warning disable CA1416 // Validate platform compatibility
-                // Authenticated users get full control so that other accounts can change a
-                // settings file under the common application data folder.
+                // Authenticated users may only read the settings file, since the service runs
+                // privileged with it; the rule replaces the full control that earlier saves gave.
                 if (OperatingSystem.IsWindows() && File.Exists(fileName))
                 {
                     var fileinfo = new FileInfo(fileName);
                     var permCtrl = fileinfo.GetAccessControl();
-                    permCtrl.AddAccessRule(
+                    permCtrl.SetAccessRule(
                             new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
-                            FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow)
+                            FileSystemRights.Read, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow)
                     );
                     fileinfo.SetAccessControl(permCtrl);
                 }

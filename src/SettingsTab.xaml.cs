@@ -152,8 +152,9 @@ namespace WelroFen
             try
             {
                 // A trailing backslash is removed so that "C:\Data\" and "C:\Data" are stored the
-                // same way; the trimmed text is written back to the box.
-                StoragePath.Text = StoragePath.Text.Trim().TrimEnd('\\');
+                // same way, but a root such as "C:\" keeps it; the trimmed text is written back to
+                // the box.
+                StoragePath.Text = Path.TrimEndingDirectorySeparator(StoragePath.Text.Trim());
                 try
                 {
                     // Errors from creating the folder are ignored; the Exists check below decides
