@@ -19,7 +19,7 @@ namespace WelroFen
 
             m_RefreshTimer.Interval = TimeSpan.FromSeconds(30);
             m_RefreshTimer.Tick += RefreshTimer_Tick;
-            this.Loaded += VLogTab_Loaded;
+            this.Loaded += LogTab_Loaded;
         }
 
         private void LoadLog()
@@ -54,7 +54,7 @@ namespace WelroFen
             return;
         }
 
-        private void VLogTab_Loaded(object sender, RoutedEventArgs e)
+        private void LogTab_Loaded(object sender, RoutedEventArgs e)
         {
             LoadLog();
 
