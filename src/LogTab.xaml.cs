@@ -34,7 +34,7 @@ namespace WelroFen
                     {
                         // The newest entries come first, since timestamp text is sorted in
                         // descending order.
-                        var sSql = string.Format("select * from log order by timestamp desc");
+                        var sSql = "select * from log order by timestamp desc";
 
                         using var command = new System.Data.SQLite.SQLiteCommand(sSql, conn);
                         System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader();
